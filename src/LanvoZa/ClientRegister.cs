@@ -1,0 +1,70 @@
+using FileServer;
+using SuperSocket.ProtoBase;
+using SuperSocket.SocketBase;
+using SuperSocket.SocketBase.Command;
+using SuperSocket.SocketBase.Config;
+using SuperSocket.SocketBase.Logging;
+using SuperSocket.SocketBase.Protocol;
+using System;
+using System.Linq;
+
+namespace LanvoZa
+{
+    public class ClientRegister : Command
+    {
+        public override string CommandName
+        {
+            get { return "C"; }
+        }
+
+        public override IRequestInfo ProcessRequest(byte[] data)
+        {
+            return base.ProcessRequest(data);
+        }
+
+        public override IPackageInfo ProcessResponse(byte[] data)
+        {
+            return base.ProcessResponse(data);
+        }
+
+        public override string FinalProcess(IPackageInfo packageInfo)
+        {
+            string result = "L";
+
+            var pck = packageInfo as ClientPackageInfo;
+            if (pck != null)
+            {
+                result += pck.Header;
+            }
+
+            return result;
+        }
+
+        public override void ExecuteCommand(BinaryAppSession session, BinaryWithHeaderRequestInfo requestInfo)
+        {
+            var datas = requestInfo.Header.ToString().Split(Command.Separator);
+            string loginID = datas[0];
+            var clientItem = null as AClientInfo;
+            lock (IntegratedServer.objLock)
+            {
+                clientItem = IntegratedServer.loginedItems.SingleOrDefault(X => X.ListCode == loginID);
+                if (clientItem == null)
+                {
+                    clientItem = new AClientInfo(requestInfo.Header.ToString(), IntegratedServer.loginedItems.Count, loginID, session.SessionID);//根据用户的登入唯一识别码
+                    IntegratedServer.loginedItems.Add(clientItem);
+
+                    BinaryAppServer appserver = session.AppServer as BinaryAppServer;
+                }
+            }
+            if (session.Connected)
+            {
+                string reply = "testes";
+                if (session.TrySend(reply.ToString()))
+                {
+                }
+            }
+
+        }
+
+    }
+}

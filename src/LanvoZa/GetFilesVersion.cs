@@ -1,0 +1,88 @@
+using System;
+using System.Text;
+using SuperSocket.SocketBase;
+using SuperSocket.SocketBase.Command;
+using System.IO;
+using FileServer;
+
+
+namespace LanvoZa
+{
+    public class GetFilesVersion : CommandBase<BinaryAppSession, BinaryWithHeaderRequestInfo>
+    {
+        public override void ExecuteCommand(BinaryAppSession session, BinaryWithHeaderRequestInfo requestInfo)
+        {
+
+            var data = requestInfo.Header.ToString().Split(Command.Separator);
+            if (data[1].ToUpper().EndsWith("VERSION"))
+            {
+                string sRootpath = data[0];
+                string sType = string.Empty;
+                string strFileInfo = "";
+                try
+                {
+                    strFileInfo = Common.GetFiles(sRootpath, EFileMsg.VerFileInfo);
+                    string strSuccess = IntegratedServer.RootFilePath + "\\AHCFilesInfo.txt";
+                    string strSuccess1 = IntegratedServer.RootFilePath + "\\AHCFilesSQLInfo.txt";
+                    bool b = false;
+
+                    if (File.Exists(strSuccess))
+                    {
+                        string str = File.ReadAllText(strSuccess, Encoding.GetEncoding("UTF-8"));
+                        if (str == strFileInfo)
+                        {
+                            strFileInfo = "";
+                        }
+                        else
+                        {
+                            b = true;
+                            File.WriteAllText(strSuccess1, "", Encoding.GetEncoding("UTF-8"));
+                            File.WriteAllText(strSuccess, strFileInfo, Encoding.GetEncoding("UTF-8"));
+                        }
+                    }
+                    else
+                    {
+                        b = true;
+                        File.WriteAllText(strSuccess1, "", Encoding.GetEncoding("UTF-8"));
+                        File.WriteAllText(strSuccess, strFileInfo, Encoding.GetEncoding("UTF-8"));
+
+                    }
+
+                    if (b)
+                    {
+                        strFileInfo = "";
+                        if (File.Exists(IntegratedServer.RootFilePath + "\\" + sType + "\\AMSVersionCheck.exe"))
+                        {
+                            System.Diagnostics.Process.Start(IntegratedServer.RootFilePath + "\\" + sType + "\\AMSVersionCheck.exe");
+                            string result = "";
+                            while (result == "")
+                            {
+                                result = File.ReadAllText(strSuccess1, Encoding.GetEncoding("UTF-8"));
+                                if (result == "")
+                                {
+                                    System.Threading.Thread.Sleep(100);
+                                }
+                            }
+                            strFileInfo = result;
+
+                        }
+                    }
+                    else
+                    {
+                        strFileInfo = File.ReadAllText(strSuccess1, Encoding.GetEncoding("UTF-8"));
+                    }
+
+                }
+                catch (Exception ex)
+                {
+                    Common.WriteLog("VERSION异常：" + ex.Message, true);
+                    strFileInfo = "";
+                }
+
+                strFileInfo = strFileInfo.Length + "*" + strFileInfo;
+                session.Send(requestInfo.Key);
+                session.Send(strFileInfo);
+            }
+        }
+    }
+}

@@ -1,0 +1,59 @@
+using SuperSocket.ProtoBase;
+using SuperSocket.SocketBase;
+using SuperSocket.SocketBase.Command;
+using SuperSocket.SocketBase.Config;
+using SuperSocket.SocketBase.Logging;
+using SuperSocket.SocketBase.Protocol;
+using System;
+using FileServer;
+
+namespace LanvoZa
+{
+    public class KickDuplicateClient : Command
+    {
+        public override string CommandName
+        {
+            get { return "QT_C"; }
+        }
+
+        public override IRequestInfo ProcessRequest(byte[] data)
+        {
+            return base.ProcessRequest(data);
+        }
+
+        public override IPackageInfo ProcessResponse(byte[] data)
+        {
+            return base.ProcessResponse(data);
+        }
+
+        public override string FinalProcess(IPackageInfo packageInfo)
+        {
+            return base.FinalProcess(packageInfo);
+        }
+
+        public override void ExecuteCommand(BinaryAppSession session, BinaryWithHeaderRequestInfo requestInfo)
+        {
+
+            var datas = requestInfo.Header.ToString();
+            string cookie = requestInfo.Body.ToUTF8String();
+
+            string userid = datas.Split('_')[1];
+
+            for (int i = 0; i < IntegratedServer.loginedItems.Count; i++)
+            {
+                string sServerClientID = IntegratedServer.loginedItems[i].sUserID;
+                string sClientID = IntegratedServer.loginedItems[i].sClientID;
+                if (userid == sServerClientID && sClientID != cookie)
+                {
+                    var target = session.AppServer.GetSessionByID(IntegratedServer.ClientAndSession[IntegratedServer.loginedItems[i].ListCode]);
+                    target?.Send("exit");
+                    IntegratedServer.loginedItems.RemoveAt(i);
+                    IntegratedServer.RefreshClients();
+                    i--;
+                }
+            }
+
+            base.ExecuteCommand(session, requestInfo);
+        }
+    }
+}
