@@ -102,10 +102,10 @@ namespace FileServer
                     case AEMessageType.升级目录:
                         if (vsMessageText == "")
                         {
-                            if (Directory.Exists(Application.StartupPath + "\\updateFiles"))
+                            if (Directory.Exists(Application.StartupPath + "\\" + IntegratedServer.UpdateFileFolder))
                             {
                                 soldTitle = new SolidBrush(Color.Black);
-                                GetFilesCount(Application.StartupPath + "\\updateFiles");
+                                GetFilesCount(Application.StartupPath + "\\" + IntegratedServer.UpdateFileFolder);
                             }
                             else
                             {
@@ -235,7 +235,7 @@ namespace FileServer
                     Process.Start(Application.StartupPath);
                     break;
                 case AEMessageType.升级目录:
-                    Process.Start(Application.StartupPath + "\\UpdateFiles");
+                    Process.Start(Application.StartupPath + "\\" + IntegratedServer.UpdateFileFolder);
                     break;
                 case AEMessageType.在线终端:
                     // The focus flag selects between dropping clients and refreshing the client

@@ -268,7 +268,7 @@ namespace FileServer
             vsValue = BitConverter.ToString(bytHash).Replace("-", "");
             return vsValue;
         }
-        public static double toDouble(object obj)
+        public static double toDouble(this object obj)
         {
             try
             {
@@ -543,7 +543,7 @@ namespace FileServer
             // "测试" is an alias for the updateFiles folder.
             if (defaultFile == "测试")
             {
-                defaultFile = "updateFiles";
+                defaultFile = LanvoZa.IntegratedServer.UpdateFileFolder;
             }
             string fsRoot = LanvoZa.IntegratedServer.RootFilePath;
             // A trailing backslash is dropped so the path join below produces exactly one

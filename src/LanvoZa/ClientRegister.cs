@@ -54,6 +54,7 @@ namespace LanvoZa
                     IntegratedServer.loginedItems.Add(clientItem);
 
                     BinaryAppServer appserver = session.AppServer as BinaryAppServer;
+                    appserver?.RefreshClient(IntegratedServer.loginedItems.ToList());
                 }
             }
             if (session.Connected)

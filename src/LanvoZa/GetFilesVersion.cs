@@ -8,7 +8,7 @@ using FileServer;
 
 namespace LanvoZa
 {
-    public class GetFilesVersion : CommandBase<BinaryAppSession, BinaryWithHeaderRequestInfo>
+    public partial class GetFilesVersionCommand : Command
     {
         public override void ExecuteCommand(BinaryAppSession session, BinaryWithHeaderRequestInfo requestInfo)
         {

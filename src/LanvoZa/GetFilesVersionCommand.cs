@@ -15,7 +15,7 @@ using System.Web.Script.Serialization;
 
 namespace LanvoZa
 {
-    public class GetFilesVersionCommand : Command
+    public partial class GetFilesVersionCommand : Command
     {
 
 

@@ -10,6 +10,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
+using CloseReason = SuperSocket.SocketBase.CloseReason;
 
 namespace LanvoZa
 {
@@ -229,6 +230,7 @@ namespace LanvoZa
 
         private void BinaryAppServer_SessionClosed(BinaryAppSession session, CloseReason value)
         {
+            InsertServerLogs("断开连接：" + session.SessionID + " " + value);
         }
 
         internal static void RefreshMessages()
@@ -318,6 +320,7 @@ namespace LanvoZa
 
         private void BinaryAppServer_NewSessionConnected(BinaryAppSession session)
         {
+            InsertServerLogs("新连接：" + session.SessionID);
         }
 
         public string Name()

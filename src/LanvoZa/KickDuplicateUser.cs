@@ -47,6 +47,7 @@ namespace LanvoZa
                     var target = session.AppServer.GetSessionByID(IntegratedServer.loginedItems[i].sessionID);
                     target?.Send("exit");
                     IntegratedServer.loginedItems.RemoveAt(i);
+                    IntegratedServer.RefreshClients();
                     i--;
                 }
             }

@@ -53,6 +53,7 @@ namespace LanvoZa
                     clientItem = new AClientInfo(requestInfo.Header.ToString() + Command.Separator + requestInfo.Body.ToUTF8String(), IntegratedServer.loginedItems.Count, loginID, session.SessionID);//根据用户的登入唯一识别码
                     IntegratedServer.loginedItems.Add(clientItem);
                     BinaryAppServer appserver = session.AppServer as BinaryAppServer;
+                    appserver?.RefreshClient(IntegratedServer.loginedItems.ToList());
                 }
 
                 IntegratedServer.ClientAndSession.AddOrUpdate(loginID, session.SessionID, (key, value) => session.SessionID);

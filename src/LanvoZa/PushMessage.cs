@@ -78,6 +78,7 @@ namespace LanvoZa
             var data = requestInfo.Header.ToString().Split(Command.Separator);
             if (data.Length == 5 || data.Length == 6)
             {
+                Message.AddMessage(new MesDetail { fs消息ID = data[0], fs消息类型 = data[1], fs隶属机构 = data[2], fs消息内容 = data[3], fiActiveTime = data.Length == 6 ? data[5].toDouble() : 0 });
             }
             else if (data.Length == 8 || data.Length == 9)
             {
@@ -94,7 +95,7 @@ namespace LanvoZa
                     item.fs消息类型 = data[1];
                     item.fs隶属机构 = data[2];
                     item.fs消息内容 = data[3];
-                    item.eMsg = data[5] == "1" ? EMsgRec.只发送一次 : EMsgRec.长期重复发送;
+                    item.eMsg = data[5] == "1" ? EMsgRec.User : EMsgRec.Client;
                     item.fs分发对象ID = keys[i];
                     item.fs分发消息ID = messes[i];
                     item.fd发送时间 = DateTime.Now;
