@@ -83,7 +83,7 @@ namespace FileServer.Tests
                 Assert.Equal(Enum.GetNames(typeof(AEMessageType)), form.Types().Select(T => T.ToString()));
                 Assert.Equal("监听服务启动成功,端口：" + Common.viPort, form.LineText(AEMessageType.监听));
                 Assert.Equal("当前在线客户端终端个数：0", form.LineText(AEMessageType.在线终端));
-                Assert.StartsWith("Garlarel Integrated Server V", (string)form.Invoke(new Func<string>(() => form.Text)));
+                Assert.Equal("Garlarel Integrated Server V11.4.0.4", (string)form.Invoke(new Func<string>(() => form.Text)));
                 form.ClickButton(AEMessageType.监听);
                 Assert.Empty(form.Boxes);
             }

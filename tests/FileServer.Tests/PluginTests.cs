@@ -24,7 +24,7 @@ namespace FileServer.Tests
             {
                 try
                 {
-                    Assert.StartsWith("Garlarel Integrated Server V", host.StandardOutput.ReadLine());
+                    Assert.Equal("Garlarel Integrated Server V11.4.0.4", host.StandardOutput.ReadLine());
                     Assert.Equal("Status: True  Host: 127.0.0.1:" + port, host.StandardOutput.ReadLine());
                     Assert.Equal("服务启动成功！", host.StandardOutput.ReadLine());
                     using (var client = new Client(port))
