@@ -102,14 +102,16 @@ namespace FileServer
                     case AEMessageType.升级目录:
                         if (vsMessageText == "")
                         {
+                            filesCount = 0;
+                            filesSize = 0;
                             if (Directory.Exists(Application.StartupPath + "\\" + IntegratedServer.UpdateFileFolder))
                             {
-                                soldTitle = new SolidBrush(Color.Black);
+                                soldTitle.Color = Color.Black;
                                 GetFilesCount(Application.StartupPath + "\\" + IntegratedServer.UpdateFileFolder);
                             }
                             else
                             {
-                                soldTitle = new SolidBrush(Color.Red);
+                                soldTitle.Color = Color.Red;
                             }
 
                             IsActive = true;
@@ -118,13 +120,14 @@ namespace FileServer
                             // and text red.
                             if (filesSize / 1024 / 1024 > 500)
                             {
-                                soldTitle = new SolidBrush(Color.Red);
-                                soldText = new SolidBrush(Color.Red);
+                                soldTitle.Color = Color.Red;
+                                soldText.Color = Color.Red;
                             }
                             else
                             {
-                                soldTitle = new SolidBrush(Color.FromArgb(51, 51, 51));
-                                soldText = new SolidBrush(Color.FromArgb(25, 122, 232));
+                                // A missing folder keeps its red title.
+                                soldTitle.Color = soldTitle.Color == Color.Red ? Color.Red : Color.FromArgb(51, 51, 51);
+                                soldText.Color = Color.FromArgb(25, 122, 232);
                             }
 
                             vsMessageText = "升级目录文件个数：" + filesCount + "   " + Common.toSize(filesSize);
@@ -163,7 +166,7 @@ namespace FileServer
                         {
                             StringBuilder sb = new StringBuilder();
                             IsActive = false;
-                            soldTitle = new SolidBrush(Color.Black);
+                            soldTitle.Color = Color.Black;
                             if (Common.fbConnect)
                             {
                                 sb.Append("数据中心连接成功：" + IntegratedServer.WebServerAddress + "," + IntegratedServer.WebServerPoint);
@@ -173,7 +176,7 @@ namespace FileServer
                                 // A failed data center link marks the line active and red so it
                                 // stands out.
                                 IsActive = true;
-                                soldTitle = new SolidBrush(Color.Red);
+                                soldTitle.Color = Color.Red;
                                 sb.Append("数据中心连接失败：" + IntegratedServer.WebServerAddress + "," + IntegratedServer.WebServerPoint);
                             }
 
@@ -185,7 +188,7 @@ namespace FileServer
                         {
                             StringBuilder sb = new StringBuilder();
                             IsActive = false;
-                            soldTitle = new SolidBrush(Color.Black);
+                            soldTitle.Color = Color.Black;
                             if (Common.fbListen)
                             {
                                 sb.Append("监听服务启动成功,端口：" + Common.viPort);
@@ -193,7 +196,7 @@ namespace FileServer
                             else
                             {
                                 IsActive = true;
-                                soldTitle = new SolidBrush(Color.Red);
+                                soldTitle.Color = Color.Red;
                                 sb.Append("监听服务启动失败,端口：" + Common.viPort);
                             }
 

@@ -641,12 +641,13 @@ namespace FileServer
         {
             string[] units = { "B", "KB", "MB", "GB" };
             int index = 0;
-            while (len >= 1024 && index + 1 < units.Length)
+            double size = len;
+            while (size >= 1024 && index + 1 < units.Length)
             {
                 index++;
-                len /= 1024;
+                size /= 1024;
             }
-            string str = string.Format("{0:0.##} {1}", len, units[index]);
+            string str = string.Format("{0:0.##} {1}", size, units[index]);
             return str;
         }
         /// <summary>

@@ -205,7 +205,12 @@ namespace FileServer
 
         private void ShowMessages()
         {
-            ShowText(string.Join(Environment.NewLine, Message.listMessage.Values.Select(A => A.fs消息ID + "  " + A.fs消息类型 + "  " + A.fs隶属机构 + "  " + A.fs消息内容)));
+            string text;
+            lock (Message.obj)
+            {
+                text = string.Join(Environment.NewLine, Message.listMessage.Values.Select(A => A.fs消息ID + "  " + A.fs消息类型 + "  " + A.fs隶属机构 + "  " + A.fs消息内容));
+            }
+            ShowText(text);
         }
 
         private void InsertUploadLogs(string log)

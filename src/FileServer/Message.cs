@@ -11,9 +11,9 @@ namespace FileServer
     public static class Message
     {
         /// <summary>
-        /// Lock object for listMessage; AddMessage is the only method shown that takes it.
+        /// Lock object for listMessage; every method that reads or changes it takes it.
         /// </summary>
-        static object obj = new object();
+        internal static object obj = new object();
         /// <summary>
         /// 消息集合
         /// </summary>
@@ -74,9 +74,12 @@ namespace FileServer
             try
             {
                 string key = vsID + "_" + vs隶属机构;
-                if (listMessage.ContainsKey(key))
+                lock (obj)
                 {
-                    listMessage.Remove(key);
+                    if (listMessage.ContainsKey(key))
+                    {
+                        listMessage.Remove(key);
+                    }
                 }
 
             }
@@ -97,17 +100,20 @@ namespace FileServer
             {
                 //N消息
                 string keyN = vs消息ID + "_N_" + vs隶属机构;
-                if (listMessage.ContainsKey(keyN))
+                lock (obj)
                 {
-                    listMessage.Remove(keyN);
-                }
-                else
-                {
-                    //作用于群发消息
-                    string key = vs消息ID + "_" + vs隶属机构;
-                    if (listMessage.ContainsKey(key))
+                    if (listMessage.ContainsKey(keyN))
                     {
-                        listMessage.Remove(key);
+                        listMessage.Remove(keyN);
+                    }
+                    else
+                    {
+                        //作用于群发消息
+                        string key = vs消息ID + "_" + vs隶属机构;
+                        if (listMessage.ContainsKey(key))
+                        {
+                            listMessage.Remove(key);
+                        }
                     }
                 }
                 // Clients are refreshed after every call, even when nothing was removed.
@@ -128,26 +134,29 @@ namespace FileServer
             {
                 // Keys are collected first and removed afterwards, because removing entries while
                 // enumerating the dictionary would throw.
-                List<string> KeyList = new List<string>();
-                foreach (string fsKey in listMessage.Keys)
+                lock (obj)
                 {
-                    if (listMessage[fsKey].fs消息ID == vsMessageID)
+                    List<string> KeyList = new List<string>();
+                    foreach (string fsKey in listMessage.Keys)
                     {
-                        // Status 3 is set before removal, so other holders of the same object see
-                        // it as revoked and IsActive returns false.
-                        listMessage[fsKey].fs状态 = "3";//撤回
-                        KeyList.Add(fsKey);
+                        if (listMessage[fsKey].fs消息ID == vsMessageID)
+                        {
+                            // Status 3 is set before removal, so other holders of the same object see
+                            // it as revoked and IsActive returns false.
+                            listMessage[fsKey].fs状态 = "3";//撤回
+                            KeyList.Add(fsKey);
+                        }
                     }
-                }
-                foreach (string key in KeyList)
-                {
-                    try
+                    foreach (string key in KeyList)
                     {
-                        listMessage.Remove(key);
-                    }
-                    catch (Exception)
-                    {
+                        try
+                        {
+                            listMessage.Remove(key);
+                        }
+                        catch (Exception)
+                        {
 
+                        }
                     }
                 }
 
@@ -172,45 +181,48 @@ namespace FileServer
             StringBuilder sb = new StringBuilder();
             try
             {
-                foreach (string fsKey in listMessage.Keys)
+                lock (obj)
                 {
-                    MesDetail detail = listMessage[fsKey];
-                    if (detail.IsActive())
+                    foreach (string fsKey in listMessage.Keys)
                     {
-                        if (detail.eMsg != EMsgRec.None)
+                        MesDetail detail = listMessage[fsKey];
+                        if (detail.IsActive())
                         {
-                            bool fb = detail.IsActive();
-                            if (fb)
+                            if (detail.eMsg != EMsgRec.None)
                             {
-                                switch (detail.eMsg)
-                                {
-                                    case EMsgRec.User:
-                                        // Targeted entries must match the recipient, the type and
-                                        // the organisation.
-                                        fb = vs用户ID == detail.fs分发对象ID && vsTypeID == detail.fs消息类型 && vs隶属机构 == detail.fs隶属机构;
-                                        break;
-                                    case EMsgRec.Client:
-                                        fb = vs客户端ID == detail.fs分发对象ID && vsTypeID == detail.fs消息类型 && vs隶属机构 == detail.fs隶属机构;
-                                        break;
-                                }
+                                bool fb = detail.IsActive();
                                 if (fb)
                                 {
-                                    string fsMsg = detail.fs分发消息ID + "|" + detail.fs消息内容 + "|" + detail.fs消息类型 + "|";
+                                    switch (detail.eMsg)
+                                    {
+                                        case EMsgRec.User:
+                                            // Targeted entries must match the recipient, the type and
+                                            // the organisation.
+                                            fb = vs用户ID == detail.fs分发对象ID && vsTypeID == detail.fs消息类型 && vs隶属机构 == detail.fs隶属机构;
+                                            break;
+                                        case EMsgRec.Client:
+                                            fb = vs客户端ID == detail.fs分发对象ID && vsTypeID == detail.fs消息类型 && vs隶属机构 == detail.fs隶属机构;
+                                            break;
+                                    }
+                                    if (fb)
+                                    {
+                                        string fsMsg = detail.fs分发消息ID + "|" + detail.fs消息内容 + "|" + detail.fs消息类型 + "|";
+                                        sb.Append(fsMsg);
+                                    }
+                                }
+                            }
+                            else
+                            {
+                                // Broadcast entries are filtered by type and organisation only.
+                                if (detail.fs消息类型 == vsTypeID && detail.fs隶属机构 == vs隶属机构)
+                                {
+                                    string fsMsg = detail.fs消息ID + "|" + detail.fs消息内容 + "|" + detail.fs消息类型 + "|";
                                     sb.Append(fsMsg);
                                 }
                             }
                         }
-                        else
-                        {
-                            // Broadcast entries are filtered by type and organisation only.
-                            if (detail.fs消息类型 == vsTypeID && detail.fs隶属机构 == vs隶属机构)
-                            {
-                                string fsMsg = detail.fs消息ID + "|" + detail.fs消息内容 + "|" + detail.fs消息类型 + "|";
-                                sb.Append(fsMsg);
-                            }
-                        }
-                    }
 
+                    }
                 }
                 return sb;
             }
@@ -234,42 +246,45 @@ namespace FileServer
             StringBuilder sb = new StringBuilder();
             try
             {
-                foreach (string fsKey in listMessage.Keys)
+                lock (obj)
                 {
-                    MesDetail detail = listMessage[fsKey];
-                    if (detail.IsActive())
+                    foreach (string fsKey in listMessage.Keys)
                     {
-                        //针对类型
-                        if (detail.eMsg != EMsgRec.None)
+                        MesDetail detail = listMessage[fsKey];
+                        if (detail.IsActive())
                         {
-                            bool fb = false;
-                            switch (detail.eMsg)
+                            //针对类型
+                            if (detail.eMsg != EMsgRec.None)
                             {
-                                case EMsgRec.User:
-                                    fb = vs用户ID == detail.fs分发对象ID && vs隶属机构 == detail.fs隶属机构;
-                                    break;
-                                case EMsgRec.Client:
-                                    fb = vs客户端ID == detail.fs分发对象ID && vs隶属机构 == detail.fs隶属机构;
-                                    break;
+                                bool fb = false;
+                                switch (detail.eMsg)
+                                {
+                                    case EMsgRec.User:
+                                        fb = vs用户ID == detail.fs分发对象ID && vs隶属机构 == detail.fs隶属机构;
+                                        break;
+                                    case EMsgRec.Client:
+                                        fb = vs客户端ID == detail.fs分发对象ID && vs隶属机构 == detail.fs隶属机构;
+                                        break;
+                                }
+                                if (fb)
+                                {
+                                    //无类型
+                                    string fsMsg = detail.fs分发消息ID + "|" + detail.fs消息内容 + "|" + detail.fs消息类型 + "|";
+                                    sb.Append(fsMsg);
+                                }
                             }
-                            if (fb)
+                            else
                             {
-                                //无类型
-                                string fsMsg = detail.fs分发消息ID + "|" + detail.fs消息内容 + "|" + detail.fs消息类型 + "|";
-                                sb.Append(fsMsg);
+                                if (detail.fs隶属机构 == vs隶属机构)
+                                {
+                                    //无类型
+                                    string fsMsg = detail.fs消息ID + "|" + detail.fs消息内容 + "|" + detail.fs消息类型 + "|";
+                                    sb.Append(fsMsg);
+                                }
                             }
                         }
-                        else
-                        {
-                            if (detail.fs隶属机构 == vs隶属机构)
-                            {
-                                //无类型
-                                string fsMsg = detail.fs消息ID + "|" + detail.fs消息内容 + "|" + detail.fs消息类型 + "|";
-                                sb.Append(fsMsg);
-                            }
-                        }
-                    }
 
+                    }
                 }
                 return sb;
             }

@@ -59,12 +59,13 @@ namespace LanvoZa
 
         public static int ToInt32(this byte[] source)
         {
+            var bs = source.Sub(0, 4);
             if (BitConverter.IsLittleEndian)
             {
-                Array.Reverse(source);
+                Array.Reverse(bs);
             }
 
-            return BitConverter.ToInt32(source, 0);
+            return BitConverter.ToInt32(bs, 0);
         }
 
         public static T[] Sub<T>(this T[] source, int startIndex, int count)

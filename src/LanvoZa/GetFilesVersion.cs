@@ -19,64 +19,71 @@ namespace LanvoZa
                 string sRootpath = data[0];
                 string sType = string.Empty;
                 string strFileInfo = "";
-                try
+                // Requests share the info files, so one runs the check at a time.
+                lock (IntegratedServer.objCacheLock)
                 {
-                    strFileInfo = Common.GetFiles(sRootpath, EFileMsg.VerFileInfo);
-                    string strSuccess = IntegratedServer.RootFilePath + "\\AHCFilesInfo.txt";
-                    string strSuccess1 = IntegratedServer.RootFilePath + "\\AHCFilesSQLInfo.txt";
-                    bool b = false;
-
-                    if (File.Exists(strSuccess))
+                    try
                     {
-                        string str = File.ReadAllText(strSuccess, Encoding.GetEncoding("UTF-8"));
-                        if (str == strFileInfo)
+                        strFileInfo = Common.GetFiles(sRootpath, EFileMsg.VerFileInfo);
+                        string strSuccess = IntegratedServer.RootFilePath + "\\AHCFilesInfo.txt";
+                        string strSuccess1 = IntegratedServer.RootFilePath + "\\AHCFilesSQLInfo.txt";
+                        bool b = false;
+
+                        if (File.Exists(strSuccess))
                         {
-                            strFileInfo = "";
+                            string str = File.ReadAllText(strSuccess, Encoding.GetEncoding("UTF-8"));
+                            if (str == strFileInfo)
+                            {
+                                strFileInfo = "";
+                            }
+                            else
+                            {
+                                b = true;
+                                File.WriteAllText(strSuccess1, "", Encoding.GetEncoding("UTF-8"));
+                                File.WriteAllText(strSuccess, strFileInfo, Encoding.GetEncoding("UTF-8"));
+                            }
                         }
                         else
                         {
                             b = true;
                             File.WriteAllText(strSuccess1, "", Encoding.GetEncoding("UTF-8"));
                             File.WriteAllText(strSuccess, strFileInfo, Encoding.GetEncoding("UTF-8"));
+
                         }
-                    }
-                    else
-                    {
-                        b = true;
-                        File.WriteAllText(strSuccess1, "", Encoding.GetEncoding("UTF-8"));
-                        File.WriteAllText(strSuccess, strFileInfo, Encoding.GetEncoding("UTF-8"));
 
-                    }
-
-                    if (b)
-                    {
-                        strFileInfo = "";
-                        if (File.Exists(IntegratedServer.RootFilePath + "\\" + sType + "\\AMSVersionCheck.exe"))
+                        if (b)
                         {
-                            System.Diagnostics.Process.Start(IntegratedServer.RootFilePath + "\\" + sType + "\\AMSVersionCheck.exe");
-                            string result = "";
-                            while (result == "")
+                            strFileInfo = "";
+                            if (File.Exists(IntegratedServer.RootFilePath + "\\" + sType + "\\AMSVersionCheck.exe"))
                             {
-                                result = File.ReadAllText(strSuccess1, Encoding.GetEncoding("UTF-8"));
-                                if (result == "")
+                                var checker = System.Diagnostics.Process.Start(IntegratedServer.RootFilePath + "\\" + sType + "\\AMSVersionCheck.exe");
+                                string result = "";
+                                // Waits for the result until the check program has ended.
+                                bool fbExited = false;
+                                while (result == "" && !fbExited)
                                 {
-                                    System.Threading.Thread.Sleep(100);
+                                    fbExited = checker.HasExited;
+                                    result = File.ReadAllText(strSuccess1, Encoding.GetEncoding("UTF-8"));
+                                    if (result == "" && !fbExited)
+                                    {
+                                        System.Threading.Thread.Sleep(100);
+                                    }
                                 }
+                                strFileInfo = result;
+
                             }
-                            strFileInfo = result;
-
                         }
-                    }
-                    else
-                    {
-                        strFileInfo = File.ReadAllText(strSuccess1, Encoding.GetEncoding("UTF-8"));
-                    }
+                        else
+                        {
+                            strFileInfo = File.ReadAllText(strSuccess1, Encoding.GetEncoding("UTF-8"));
+                        }
 
-                }
-                catch (Exception ex)
-                {
-                    Common.WriteLog("VERSION异常：" + ex.Message, true);
-                    strFileInfo = "";
+                    }
+                    catch (Exception ex)
+                    {
+                        Common.WriteLog("VERSION异常：" + ex.Message, true);
+                        strFileInfo = "";
+                    }
                 }
 
                 strFileInfo = strFileInfo.Length + "*" + strFileInfo;

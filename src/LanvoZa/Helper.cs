@@ -61,10 +61,9 @@ namespace LanvoZa
             }
             catch (Exception)
             {
-                // The fallback name is built from the file name only, so it is resolved against
-                // the current working directory, not the original folder.
+                // The fallback name is the file name only; the file is written beside the original.
                 newFileName = GetNewFileName(path);
-                File.WriteAllBytes(newFileName, bytes);
+                File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(path), newFileName), bytes);
                 return newFileName;
             }
         }

@@ -77,6 +77,8 @@ namespace LanvoZa
 
         private static Form mainForm = null;
 
+        private static FileSystemWatcher fileWatcher = null;
+
         public static ConcurrentDictionary<string, string> ClientAndSession = new ConcurrentDictionary<string, string>();
 
         public static string fsFilesInfo = "";
@@ -187,8 +189,8 @@ namespace LanvoZa
 
         private static void StartFileWatcher(string path, string filter)
         {
-            // No reference to the watcher is kept, so it cannot be stopped and stays active while
-            // event handlers hold it.
+            // A restart replaces the watcher of the previous start.
+            fileWatcher?.Dispose();
             FileSystemWatcher watcher = new FileSystemWatcher
             {
                 Path = path,
@@ -206,6 +208,7 @@ namespace LanvoZa
             watcher.Created += OnProcess;
             watcher.Deleted += OnProcess;
             watcher.Renamed += OnRenamed;
+            fileWatcher = watcher;
         }
 
         /// <summary>

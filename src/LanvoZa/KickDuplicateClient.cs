@@ -39,17 +39,23 @@ namespace LanvoZa
 
             string userid = datas.Split('_')[1];
 
-            for (int i = 0; i < IntegratedServer.loginedItems.Count; i++)
+            lock (IntegratedServer.objLock)
             {
-                string sServerClientID = IntegratedServer.loginedItems[i].sUserID;
-                string sClientID = IntegratedServer.loginedItems[i].sClientID;
-                if (userid == sServerClientID && sClientID != cookie)
+                for (int i = 0; i < IntegratedServer.loginedItems.Count; i++)
                 {
-                    var target = session.AppServer.GetSessionByID(IntegratedServer.ClientAndSession[IntegratedServer.loginedItems[i].ListCode]);
-                    target?.Send("exit");
-                    IntegratedServer.loginedItems.RemoveAt(i);
-                    IntegratedServer.RefreshClients();
-                    i--;
+                    string sServerClientID = IntegratedServer.loginedItems[i].sUserID;
+                    string sClientID = IntegratedServer.loginedItems[i].sClientID;
+                    if (userid == sServerClientID && sClientID != cookie)
+                    {
+                        // A client registered with C has no login, so no session is mapped to it.
+                        string sessionID;
+                        IntegratedServer.ClientAndSession.TryGetValue(IntegratedServer.loginedItems[i].ListCode, out sessionID);
+                        var target = session.AppServer.GetSessionByID(sessionID);
+                        target?.Send("exit");
+                        IntegratedServer.loginedItems.RemoveAt(i);
+                        IntegratedServer.RefreshClients();
+                        i--;
+                    }
                 }
             }
 

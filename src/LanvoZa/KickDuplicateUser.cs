@@ -39,16 +39,19 @@ namespace LanvoZa
             string ClientID = datas[1];
 
 
-            for (int i = 0; i < IntegratedServer.loginedItems.Count; i++)
+            lock (IntegratedServer.objLock)
             {
-                string sServerClientID = IntegratedServer.loginedItems[i].sClientID;
-                if (IntegratedServer.loginedItems[i].ListCode != loginID && sServerClientID == ClientID)
+                for (int i = 0; i < IntegratedServer.loginedItems.Count; i++)
                 {
-                    var target = session.AppServer.GetSessionByID(IntegratedServer.loginedItems[i].sessionID);
-                    target?.Send("exit");
-                    IntegratedServer.loginedItems.RemoveAt(i);
-                    IntegratedServer.RefreshClients();
-                    i--;
+                    string sServerClientID = IntegratedServer.loginedItems[i].sClientID;
+                    if (IntegratedServer.loginedItems[i].ListCode != loginID && sServerClientID == ClientID)
+                    {
+                        var target = session.AppServer.GetSessionByID(IntegratedServer.loginedItems[i].sessionID);
+                        target?.Send("exit");
+                        IntegratedServer.loginedItems.RemoveAt(i);
+                        IntegratedServer.RefreshClients();
+                        i--;
+                    }
                 }
             }
 

@@ -58,11 +58,15 @@ namespace LanvoZa
                 return NullPackageInfo;
             }
 
+            // The next message starts with its own length.
+            byte[] body = allBuffer.ToArray();
+            allBuffer.Clear();
+            fileLength = 0;
             return new ClientPackageInfo
             {
                 Key = this.CommandName,
                 Header = "不关闭",
-                Body = allBuffer.ToArray(),
+                Body = body,
 
             };
         }
@@ -108,17 +112,18 @@ namespace LanvoZa
 
             IntegratedServer.RefreshMessages();
 
-            for (int i = 0; i < IntegratedServer.loginedItems.Count; i++)
+            session.Send(CommandName);
+            session.Send(Command.Success);
+            var items = IntegratedServer.loginedItems.ToList();
+            for (int i = 0; i < items.Count; i++)
             {
-                string lcode = IntegratedServer.loginedItems[i].ListCode;
-                string sessionid = IntegratedServer.loginedItems[i].sessionID;
+                string lcode = items[i].ListCode;
+                string sessionid = items[i].sessionID;
                 string strUserID = lcode.Split('_')[1] ?? "";
                 string strClientID = lcode.Split('_')[2] ?? "";
                 string ssm消息类型 = data[1] ?? "";
                 string orgid = data[2] ?? "";
                 StringBuilder result = Message.GetMessage(ssm消息类型, orgid, strUserID, strClientID);
-                session.Send(CommandName);
-                session.Send(Command.Success);
                 if (IntegratedServer.ClientAndSession.ContainsKey(lcode))
                 {
                     var DistribudeSession = session.AppServer.GetSessionByID(IntegratedServer.ClientAndSession[lcode]);

@@ -59,11 +59,15 @@ namespace LanvoZa
                 return NullPackageInfo;
             }
 
+            // The next message starts with its own length.
+            byte[] body = allBuffer.ToArray();
+            allBuffer.Clear();
+            fileLength = 0;
             return new ClientPackageInfo
             {
                 Key = this.CommandName,
                 Header = "不关闭",
-                Body = allBuffer.ToArray(),
+                Body = body,
 
             };
         }

@@ -48,12 +48,16 @@ namespace LanvoZa
 
                 }
 
-                if (fileinfo != "")
+                // Requests share the info file and its cached text, so one writes them at a time.
+                lock (IntegratedServer.objCacheLock)
                 {
-                    if (fileinfo != IntegratedServer.fsFilesInfo)
+                    if (fileinfo != "")
                     {
-                        File.WriteAllText(IntegratedServer.RootFilePath + "\\AHCFilesInfo_All.txt", fileinfo, Encoding.GetEncoding("UTF-8"));
-                        IntegratedServer.fsFilesInfo = fileinfo;
+                        if (fileinfo != IntegratedServer.fsFilesInfo)
+                        {
+                            File.WriteAllText(IntegratedServer.RootFilePath + "\\AHCFilesInfo_All.txt", fileinfo, Encoding.GetEncoding("UTF-8"));
+                            IntegratedServer.fsFilesInfo = fileinfo;
+                        }
                     }
                 }
 

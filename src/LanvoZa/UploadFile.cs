@@ -125,6 +125,7 @@ namespace LanvoZa
                 session.Send(CommandName);
                 session.Send(result);
                 session.Close();
+                return;
             }
             session.Send(CommandName);
             session.Send(result);
@@ -151,7 +152,7 @@ namespace LanvoZa
                 return new ClientPackageInfo
                 {
                     Key = this.CommandName,
-                    Header = str[1],
+                    Header = str.Length > 1 ? str[1] : string.Empty,
                 };
 
 

@@ -105,12 +105,16 @@ namespace FileServer.Tests
         {
             using (var first = LogIn("Q1_qu_qc1"))
             using (var second = LogIn("Q2_qu_qc2"))
+            using (var registered = Connect())
             {
+                registered.Send("C", "Q3_qu_qc3|qu|code|注册用户|qc3|终端|10.0.0.1|org|机构|d1|部门", "");
+                registered.Read();
                 first.Send("QT_C", "x_qu", "qc1");
                 Assert.Equal("exit", second.Read());
                 Assert.Equal("QT_C", first.Read());
                 Assert.Equal(Command.Success, first.Read());
                 Assert.Null(Logined("Q2_qu_qc2"));
+                Assert.Null(Logined("Q3_qu_qc3"));
                 Assert.NotNull(Logined("Q1_qu_qc1"));
             }
         }
@@ -133,10 +137,10 @@ namespace FileServer.Tests
         public void PushMessageStoresAndPushesTargetedAndBroadcastMessages()
         {
             using (var target = LogIn("M1_mu_mc", "morg"))
-            using (var sender = Connect())
+            using (var sender = LogIn("M2_mu2_mc2", "morg"))
             {
-                sender.Send("M", "m1|mt|morg|你好||1|mu,other|mid1,mid2", "");
-                sender.ReadUntil(Command.Success);
+                sender.Send("M", "m1|mt|morg|你好||1|mu,other|mid1,mid2", "", "G", "", "");
+                Assert.Equal(new[] { "M", Command.Success, "G", Command.Success }, new[] { sender.Read(), sender.Read(), sender.Read(), sender.Read() });
                 Assert.Equal(EMsgRec.User, Message.listMessage["mid1_N_morg"].eMsg);
                 Assert.Equal("M", target.Read());
                 Assert.Equal(Encoding.UTF8.GetByteCount("mid1|你好|mt|") + "|", target.Read());
@@ -225,6 +229,17 @@ namespace FileServer.Tests
             string info = File.ReadAllText(Path.Combine(fixture.Root, "AHCFilesInfo.txt"));
             Assert.StartsWith("sub", info);
             Assert.DoesNotContain("a.txt", info);
+
+            // A check program that fails and writes nothing still gets the request its answer.
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ASI.exe"), Path.Combine(fixture.Root, "AMSVersionCheck.exe"));
+            File.Delete(Path.Combine(fixture.Root, "AHCFilesInfo.txt"));
+            using (var client = Connect())
+            {
+                client.Send("GetFilesVersion", IntegratedServer.UpdateFileFolder + "|VERSION");
+                Assert.Equal("GetFilesVersion", client.Read());
+                Assert.Equal("0*", client.Read());
+            }
+            File.Delete(Path.Combine(fixture.Root, "AMSVersionCheck.exe"));
         }
 
         [Fact]

@@ -2,6 +2,9 @@ using LanvoZa;
 using System;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace FileServer.Tests
@@ -35,7 +38,15 @@ namespace FileServer.Tests
             Assert.Null(push.ProcessResponse(Bytes("6|")));
             var package = (ClientPackageInfo)push.ProcessResponse(Bytes("ab|cd|"));
             Assert.Equal("ab|cd|", package.Body.ToUTF8String());
-            Assert.Equal(Command.Success, ((ClientPackageInfo)new SendMessages().ProcessResponse(Bytes(Command.Success))).Header);
+            Assert.Null(push.ProcessResponse(Bytes("3|")));
+            Assert.Equal("xyz", ((ClientPackageInfo)push.ProcessResponse(Bytes("xyz"))).Body.ToUTF8String());
+
+            var messages = new SendMessages();
+            Assert.Equal(Command.Success, ((ClientPackageInfo)messages.ProcessResponse(Bytes(Command.Success))).Header);
+            messages.ProcessResponse(Bytes("2|"));
+            messages.ProcessResponse(Bytes("ab"));
+            Assert.Null(messages.ProcessResponse(Bytes("3|")));
+            Assert.Equal("xyz", ((ClientPackageInfo)messages.ProcessResponse(Bytes("xyz"))).Body.ToUTF8String());
         }
 
         [Fact]
@@ -70,6 +81,75 @@ namespace FileServer.Tests
 
             Message.RevokeMessage("n2");
             Assert.False(Message.listMessage.ContainsKey("n2_norg"));
+        }
+
+        [Fact]
+        public void MessageStoreStaysWholeWhileAnotherThreadAdds()
+        {
+            for (int i = 0; i < 2000; i++)
+            {
+                Message.AddMessage(new MesDetail { fs消息ID = "c1", fs分发消息ID = "c1-" + i, fs消息类型 = "ct", fs隶属机构 = "corg", eMsg = EMsgRec.Client, fs分发对象ID = "cc" });
+            }
+            bool adding = true;
+            var adder = new Thread(() =>
+            {
+                for (int i = 0; adding; i++)
+                {
+                    Message.AddMessage(new MesDetail { fs消息ID = "c2", fs分发消息ID = "c2-" + i, fs隶属机构 = "corg", eMsg = EMsgRec.Client });
+                }
+            });
+            adder.Start();
+            try
+            {
+                Assert.Equal(2000, Regex.Matches(Message.GetMessage("ct", "corg", "cu", "cc").ToString(), "c1-").Count);
+                Assert.Equal(2000, Regex.Matches(Message.GetMessage("corg", "cu", "cc").ToString(), "c1-").Count);
+                Message.RevokeMessage("c1");
+            }
+            finally
+            {
+                adding = false;
+                adder.Join();
+                Message.RevokeMessage("c2");
+            }
+            Assert.DoesNotContain(Message.listMessage.Values, D => D.fs消息ID == "c1" || D.fs消息ID == "c2");
+        }
+
+        [Fact]
+        public void UpdateFolderLineCountsTheFolderOnceOnEachRebuild()
+        {
+            string folder = Path.Combine(Application.StartupPath, IntegratedServer.UpdateFileFolder);
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "line.txt"), "abc");
+            try
+            {
+                var line = new AMainMessage(AEMessageType.升级目录, 1);
+                string text = line.GetMessage();
+                line.vsMessageText = "";
+                Assert.Equal(text, line.GetMessage());
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void ToInt32KeepsItsInputAndWriteFileExFallsBackBesideALockedFile()
+        {
+            byte[] bytes = new byte[] { 0, 0, 1, 2, 9 };
+            Assert.Equal(258, bytes.ToInt32());
+            Assert.Equal(258, bytes.ToInt32());
+
+            string path = Path.Combine(Path.GetTempPath(), "fs-locked-" + Guid.NewGuid().ToString("N") + ".txt");
+            string fallback;
+            using (new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+            {
+                fallback = Helper.WriteFileEx(path, Bytes("abc"));
+            }
+            string written = Path.Combine(Path.GetDirectoryName(path), fallback);
+            Assert.Equal("abc", File.ReadAllText(written));
+            File.Delete(written);
+            File.Delete(path);
         }
     }
 }
