@@ -85,8 +85,10 @@ namespace LanvoZa
                     var smd5 = datas[2];
                     fileTime = DateTime.Parse(datas[3]);
 
-                    result += Command.Separator + Helper.WriteFileEx(fileName, requestInfo.Body);
-                    FileInfo fi = new FileInfo(fileName);
+                    string newFileName = Helper.WriteFileEx(fileName, requestInfo.Body);
+                    result += Command.Separator + newFileName;
+                    // The time goes on the file that was written: the fallback beside a locked one.
+                    FileInfo fi = new FileInfo(newFileName == "" ? fileName : Path.Combine(Path.GetDirectoryName(fileName), newFileName));
                     fi.LastWriteTime = fileTime;
                     IntegratedServer.InsertUploadLogs(string.Format("文件地址：{0} 终端：{1} 文件修改时间：{2} 大小：{3}", datas[0], sTerm, fileTime, fi.Length));
 
@@ -108,8 +110,9 @@ namespace LanvoZa
                     fileTime = DateTime.Parse(datas[1]);
                     if (md5 == filemd5)
                     {
-                        result += Command.Separator + Helper.WriteFileEx(fileName, requestInfo.Body);
-                        FileInfo fi = new FileInfo(fileName);
+                        string newFileName = Helper.WriteFileEx(fileName, requestInfo.Body);
+                        result += Command.Separator + newFileName;
+                        FileInfo fi = new FileInfo(newFileName == "" ? fileName : Path.Combine(Path.GetDirectoryName(fileName), newFileName));
                         fi.LastWriteTime = fileTime;
                     }
                     else

@@ -254,6 +254,18 @@ namespace FileServer.Tests
             string path = Path.Combine(fixture.Root, "up", "x.txt");
             Assert.Equal("helloworld", File.ReadAllText(path));
             Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5), File.GetLastWriteTime(path));
+
+            // A locked file gets a new one beside it, and the upload's time goes on that one.
+            string fallback;
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
+            using (var client = Connect())
+            {
+                client.Send("UF", "\\up\\x.txt|终端1|md5|2021-01-02 03:04:05|3|new");
+                Assert.Equal("UF", client.Read());
+                fallback = Path.Combine(fixture.Root, "up", client.Read().Substring(3));
+            }
+            Assert.Equal("new", File.ReadAllText(fallback));
+            Assert.Equal(new DateTime(2021, 1, 2, 3, 4, 5), File.GetLastWriteTime(fallback));
         }
 
         [Fact]
