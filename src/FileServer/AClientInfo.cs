@@ -13,7 +13,7 @@ namespace FileServer
         public string KEY = "";
         public string sClientID = "";
         public string sClientName = "";
-        public string sCliientIP = "";
+        public string sClientIP = "";
 
         public string sUserName = "";
         public string sUserID = "";
@@ -51,7 +51,7 @@ namespace FileServer
                 sUserName = fsVals[4];
                 sClientID = fsVals[5];
                 sClientName = fsVals[6];
-                sCliientIP = fsVals[7];
+                sClientIP = fsVals[7];
 
 
                 sOrgID = fsVals[8];
@@ -67,7 +67,7 @@ namespace FileServer
                 sUserName = fsVals[3];
                 sClientID = fsVals[4];
                 sClientName = fsVals[5];
-                sCliientIP = fsVals[6];
+                sClientIP = fsVals[6];
 
 
                 sOrgID = fsVals[7];

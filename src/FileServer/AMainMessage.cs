@@ -39,7 +39,7 @@ namespace FileServer
             // viHeight.
             rectf.Y = Common.viTop + (count - 1) * Common.viHeight;
             rectf.Height = Common.viHeight;
-            rectf.Width = Common.viWdith - Common.viLeft * 2;
+            rectf.Width = Common.viWidth - Common.viLeft * 2;
             str.Alignment = StringAlignment.Near;
             str.LineAlignment = StringAlignment.Center;
         }

@@ -76,7 +76,7 @@ namespace FileServer
         /// <summary>
         /// Starts at 0 and is expected to be set at run time.
         /// </summary>
-        public static int viWdith = 0;
+        public static int viWidth = 0;
         /// <summary>
         /// When not empty, GetIP returns this value instead of the detected address.
         /// </summary>
@@ -190,16 +190,16 @@ namespace FileServer
         /// </summary>
         public static String GetMACID()
         {
-            string madAddr = "";
+            string macAddr = "";
             List<string> listMac = new List<string>();
 
             NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
             foreach (NetworkInterface adapter in interfaces)
             {
-                madAddr = madAddr + adapter.GetPhysicalAddress();
+                macAddr = macAddr + adapter.GetPhysicalAddress();
             }
 
-            return madAddr;
+            return macAddr;
         }
         /// <summary>
         /// Returns the first non-empty disk serial number, or "" when none is found or WMI fails.
@@ -509,16 +509,16 @@ namespace FileServer
                 // abegin.UpdateABegin.
                 string typeName = fileName.Substring(0, fileName.Length - 4) + "." + vsPers[0];
                 //获取类的类型
-                Type type1 = assembly.GetType(typeName);
-                if (type1 == null)
+                Type type = assembly.GetType(typeName);
+                if (type == null)
                 {
                     return "接口类[" + typeName + "]调用失败，可能类名不存在.";
                 }
-                PropertyInfo name1 = type1.GetProperty("Vl当前组件版本");
-                if (name1 != null)
+                PropertyInfo property = type.GetProperty("Vl当前组件版本");
+                if (property != null)
                 {
                     // The property is read with no instance, so it is expected to be static.
-                    vsResult = name1.GetValue(type1, null);
+                    vsResult = property.GetValue(type, null);
                 }
             }
             catch (Exception ex)
@@ -573,9 +573,9 @@ namespace FileServer
         /// its byte count as 4 ASCII digits. For example, 10 bytes with length 4 give "0004"+4,
         /// "0004"+4, "0002"+2. Empty input gives an empty array, and length must be greater than 0.
         /// </summary>
-        public static byte[] GetBytes(string date, int length)
+        public static byte[] GetBytes(string data, int length)
         {
-            var srcBytes = Encoding.UTF8.GetBytes(date);
+            var srcBytes = Encoding.UTF8.GetBytes(data);
             var returnBytes = new byte[] { };
             var srcLength = srcBytes.Length;
             var i = 0;

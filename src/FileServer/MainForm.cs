@@ -32,7 +32,7 @@ namespace FileServer
 
         protected override void OnLoad(EventArgs e)
         {
-            Common.viWdith = ClientSize.Width;
+            Common.viWidth = ClientSize.Width;
             IntegratedServer.RootFilePath = Application.StartupPath;
             server = new IntegratedServer(this);
             foreach (AEMessageType type in Enum.GetValues(typeof(AEMessageType)))
@@ -181,7 +181,7 @@ namespace FileServer
 
         private void RefreshClientDetails(List<AClientInfo> clientInfos)
         {
-            ShowText(string.Join(Environment.NewLine, clientInfos.Select(A => A.sUserName + "  " + A.sClientName + "  " + A.sCliientIP + "  " + A.InitTime)));
+            ShowText(string.Join(Environment.NewLine, clientInfos.Select(A => A.sUserName + "  " + A.sClientName + "  " + A.sClientIP + "  " + A.InitTime)));
         }
 
         /// <summary>

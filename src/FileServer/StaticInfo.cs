@@ -24,16 +24,16 @@ namespace FileServer
         /// 获取Rectangle 
         /// </summary>
         /// <param name="width"></param>
-        /// <param name="heigth"></param>
+        /// <param name="height"></param>
         /// <returns></returns>
-        public static Rectangle getRectangle(int width = 1, int heigth = 1)
+        public static Rectangle getRectangle(int width = 1, int height = 1)
         {
             return new Rectangle()
             {
                 X = 0,
                 Y = 0,
                 Width = width,
-                Height = heigth
+                Height = height
             };
         }
         /// <summary>

@@ -25,33 +25,33 @@ namespace LanvoZa
                     try
                     {
                         strFileInfo = Common.GetFiles(sRootpath, EFileMsg.VerFileInfo);
-                        string strSuccess = IntegratedServer.RootFilePath + "\\AHCFilesInfo.txt";
-                        string strSuccess1 = IntegratedServer.RootFilePath + "\\AHCFilesSQLInfo.txt";
-                        bool b = false;
+                        string strInfoPath = IntegratedServer.RootFilePath + "\\AHCFilesInfo.txt";
+                        string strSQLInfoPath = IntegratedServer.RootFilePath + "\\AHCFilesSQLInfo.txt";
+                        bool fbChanged = false;
 
-                        if (File.Exists(strSuccess))
+                        if (File.Exists(strInfoPath))
                         {
-                            string str = File.ReadAllText(strSuccess, Encoding.GetEncoding("UTF-8"));
+                            string str = File.ReadAllText(strInfoPath, Encoding.GetEncoding("UTF-8"));
                             if (str == strFileInfo)
                             {
                                 strFileInfo = "";
                             }
                             else
                             {
-                                b = true;
-                                File.WriteAllText(strSuccess1, "", Encoding.GetEncoding("UTF-8"));
-                                File.WriteAllText(strSuccess, strFileInfo, Encoding.GetEncoding("UTF-8"));
+                                fbChanged = true;
+                                File.WriteAllText(strSQLInfoPath, "", Encoding.GetEncoding("UTF-8"));
+                                File.WriteAllText(strInfoPath, strFileInfo, Encoding.GetEncoding("UTF-8"));
                             }
                         }
                         else
                         {
-                            b = true;
-                            File.WriteAllText(strSuccess1, "", Encoding.GetEncoding("UTF-8"));
-                            File.WriteAllText(strSuccess, strFileInfo, Encoding.GetEncoding("UTF-8"));
+                            fbChanged = true;
+                            File.WriteAllText(strSQLInfoPath, "", Encoding.GetEncoding("UTF-8"));
+                            File.WriteAllText(strInfoPath, strFileInfo, Encoding.GetEncoding("UTF-8"));
 
                         }
 
-                        if (b)
+                        if (fbChanged)
                         {
                             strFileInfo = "";
                             if (File.Exists(IntegratedServer.RootFilePath + "\\" + sType + "\\AMSVersionCheck.exe"))
@@ -63,7 +63,7 @@ namespace LanvoZa
                                 while (result == "" && !fbExited)
                                 {
                                     fbExited = checker.HasExited;
-                                    result = File.ReadAllText(strSuccess1, Encoding.GetEncoding("UTF-8"));
+                                    result = File.ReadAllText(strSQLInfoPath, Encoding.GetEncoding("UTF-8"));
                                     if (result == "" && !fbExited)
                                     {
                                         System.Threading.Thread.Sleep(100);
@@ -75,7 +75,7 @@ namespace LanvoZa
                         }
                         else
                         {
-                            strFileInfo = File.ReadAllText(strSuccess1, Encoding.GetEncoding("UTF-8"));
+                            strFileInfo = File.ReadAllText(strSQLInfoPath, Encoding.GetEncoding("UTF-8"));
                         }
 
                     }

@@ -45,9 +45,9 @@ namespace LanvoZa
             string[] filesinfos = filesinfo.Split('*');
             if (filesinfos.Length == 2)
             {
-                int revtlen;
-                int.TryParse(filesinfos[0], out revtlen);
-                if (revtlen == filesinfos[1].Length)
+                int sentLength;
+                int.TryParse(filesinfos[0], out sentLength);
+                if (sentLength == filesinfos[1].Length)
                 {
                     return new ClientPackageInfo
                     {

@@ -328,14 +328,14 @@ namespace LanvoZa
 
         public string Name()
         {
-            string viVer = "11.4.0.4";
-            AssemblyInformationalVersionAttribute[] aV = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false) as AssemblyInformationalVersionAttribute[];
-            if (aV != null && aV.Length > 0)
+            string vsVersion = FileServer.Common.fsVersion;
+            AssemblyInformationalVersionAttribute[] versionAttributes = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false) as AssemblyInformationalVersionAttribute[];
+            if (versionAttributes != null && versionAttributes.Length > 0)
             {
-                viVer = aV[0].InformationalVersion;
+                vsVersion = versionAttributes[0].InformationalVersion;
             }
 
-            return "Garlarel Integrated Server V" + viVer;
+            return "Garlarel Integrated Server V" + vsVersion;
         }
 
         public bool Init(IDataNet dataNet, params string[] parameters)

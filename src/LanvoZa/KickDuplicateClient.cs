@@ -43,9 +43,9 @@ namespace LanvoZa
             {
                 for (int i = 0; i < IntegratedServer.loginedItems.Count; i++)
                 {
-                    string sServerClientID = IntegratedServer.loginedItems[i].sUserID;
+                    string sServerUserID = IntegratedServer.loginedItems[i].sUserID;
                     string sClientID = IntegratedServer.loginedItems[i].sClientID;
-                    if (userid == sServerClientID && sClientID != cookie)
+                    if (userid == sServerUserID && sClientID != cookie)
                     {
                         // A client registered with C has no login, so no session is mapped to it.
                         string sessionID;

@@ -126,13 +126,13 @@ namespace LanvoZa
                 StringBuilder result = Message.GetMessage(ssm消息类型, orgid, strUserID, strClientID);
                 if (IntegratedServer.ClientAndSession.ContainsKey(lcode))
                 {
-                    var DistribudeSession = session.AppServer.GetSessionByID(IntegratedServer.ClientAndSession[lcode]);
+                    var DistributeSession = session.AppServer.GetSessionByID(IntegratedServer.ClientAndSession[lcode]);
                     var TtotalSession = session.AppServer.GetAllSessions();
                     if (result.Length > 0)
                     {
-                        DistribudeSession?.Send(this.CommandName);
-                        DistribudeSession?.Send(result.ToString().ToUTF8Bytes().Length.ToString() + Command.Separator);
-                        DistribudeSession?.Send(result.ToString());
+                        DistributeSession?.Send(this.CommandName);
+                        DistributeSession?.Send(result.ToString().ToUTF8Bytes().Length.ToString() + Command.Separator);
+                        DistributeSession?.Send(result.ToString());
                     }
 
                 }

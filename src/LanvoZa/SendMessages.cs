@@ -99,13 +99,13 @@ namespace LanvoZa
 
                 if (IntegratedServer.ClientAndSession.ContainsKey(item.ListCode))
                 {
-                    var DistribudeSession = session.AppServer.GetSessionByID(IntegratedServer.ClientAndSession[item.ListCode]);
+                    var DistributeSession = session.AppServer.GetSessionByID(IntegratedServer.ClientAndSession[item.ListCode]);
                     var TtotalSession = session.AppServer.GetAllSessions();
                     if (result.Length > 0)
                     {
-                        DistribudeSession?.Send(CommandName);
-                        DistribudeSession?.Send(result.ToString().ToUTF8Bytes().Length.ToString() + Command.Separator);
-                        DistribudeSession?.Send(result.ToString());
+                        DistributeSession?.Send(CommandName);
+                        DistributeSession?.Send(result.ToString().ToUTF8Bytes().Length.ToString() + Command.Separator);
+                        DistributeSession?.Send(result.ToString());
                     }
 
                 }
