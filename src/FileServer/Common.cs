@@ -191,7 +191,6 @@ namespace FileServer
         public static String GetMACID()
         {
             string macAddr = "";
-            List<string> listMac = new List<string>();
 
             NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
             foreach (NetworkInterface adapter in interfaces)
@@ -420,7 +419,7 @@ namespace FileServer
                 count++; size += fi.Length;
 
                 //文件
-                string vsPath = fi.FullName.Replace("\\", "\\").Replace(fsRootPath.Replace("\\", "\\") + "\\", "");
+                string vsPath = fi.FullName.Replace(fsRootPath + "\\", "");
                 if (fi.FullName.Length > fsRootPath.Length + 1)
                 {
                     vsPath = fi.FullName.Substring(fsRootPath.Length + 1);
@@ -472,14 +471,13 @@ namespace FileServer
             try
             {
                 object result = "";
-                string val = "";
                 if (name.ToLower() == "abegin.exe")
                 {
-                    val = CallDLLPro(file, "UpdateABegin.Vl当前组件版本", name, ref result);
+                    CallDLLPro(file, "UpdateABegin.Vl当前组件版本", name, ref result);
                 }
                 else
                 {
-                    val = CallDLLPro(file, "InterFace.Vl当前组件版本", name, ref result);
+                    CallDLLPro(file, "InterFace.Vl当前组件版本", name, ref result);
                 }
                 return result + "";
             }

@@ -13,7 +13,7 @@ namespace LanvoZa
         public override void ExecuteCommand(BinaryAppSession session, BinaryWithHeaderRequestInfo requestInfo)
         {
 
-            var data = requestInfo.Header.ToString().Split(Command.Separator);
+            var data = requestInfo.Header.Split(Command.Separator);
             if (data[1].ToUpper().EndsWith("VERSION"))
             {
                 string sRootpath = data[0];

@@ -57,7 +57,7 @@ namespace LanvoZa
             try
             {
                 File.WriteAllBytes(path, bytes);
-                return string.Empty; ;
+                return string.Empty;
             }
             catch (Exception)
             {
@@ -72,8 +72,7 @@ namespace LanvoZa
         {
             // Millisecond timestamp suffix, e.g. a.txt at 14:05:09.123 on 2024-03-01 becomes
             // a_240301140509123.txt.
-            string viChkCode = Path.GetFileNameWithoutExtension(vsFileName) + "_" + DateTime.Now.ToString("yyMMddHHmmssfff") + Path.GetExtension(vsFileName);
-            return viChkCode;
+            return Path.GetFileNameWithoutExtension(vsFileName) + "_" + DateTime.Now.ToString("yyMMddHHmmssfff") + Path.GetExtension(vsFileName);
         }
     }
 }

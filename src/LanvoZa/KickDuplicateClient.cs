@@ -34,7 +34,7 @@ namespace LanvoZa
         public override void ExecuteCommand(BinaryAppSession session, BinaryWithHeaderRequestInfo requestInfo)
         {
 
-            var datas = requestInfo.Header.ToString();
+            var datas = requestInfo.Header;
             string cookie = requestInfo.Body.ToUTF8String();
 
             string userid = datas.Split('_')[1];

@@ -34,7 +34,7 @@ namespace LanvoZa
         public override void ExecuteCommand(BinaryAppSession session, BinaryWithHeaderRequestInfo requestInfo)
         {
 
-            var datas = requestInfo.Header.ToString().Split(Command.Separator);
+            var datas = requestInfo.Header.Split(Command.Separator);
             string loginID = datas[0];
             string ClientID = datas[1];
 

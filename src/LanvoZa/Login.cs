@@ -42,15 +42,15 @@ namespace LanvoZa
 
         public override void ExecuteCommand(BinaryAppSession session, BinaryWithHeaderRequestInfo requestInfo)
         {
-            var datas = requestInfo.Header.ToString().Split(Command.Separator);
+            var datas = requestInfo.Header.Split(Command.Separator);
             string loginID = datas[0];
-            var clientItem = null as AClientInfo;
+            AClientInfo clientItem = null;
             lock (IntegratedServer.objLock)
             {
                 clientItem = IntegratedServer.loginedItems.SingleOrDefault(X => X.ListCode == loginID);
                 if (clientItem == null)
                 {
-                    clientItem = new AClientInfo(requestInfo.Header.ToString() + Command.Separator + requestInfo.Body.ToUTF8String(), IntegratedServer.loginedItems.Count, loginID, session.SessionID);//根据用户的登入唯一识别码
+                    clientItem = new AClientInfo(requestInfo.Header + Command.Separator + requestInfo.Body.ToUTF8String(), IntegratedServer.loginedItems.Count, loginID, session.SessionID);//根据用户的登入唯一识别码
                     IntegratedServer.loginedItems.Add(clientItem);
                     BinaryAppServer appserver = session.AppServer as BinaryAppServer;
                     appserver?.RefreshClient(IntegratedServer.loginedItems.ToList());
@@ -62,7 +62,7 @@ namespace LanvoZa
             if (session.Connected)
             {
                 string reply = Command.Success + "不关闭";
-                if (session.TrySend(reply.ToString()))
+                if (session.TrySend(reply))
                 {
                 }
             }

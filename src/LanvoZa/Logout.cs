@@ -34,7 +34,7 @@ namespace LanvoZa
 
         public override void ExecuteCommand(BinaryAppSession session, BinaryWithHeaderRequestInfo requestInfo)
         {
-            string loginID = requestInfo.Header.ToString();
+            string loginID = requestInfo.Header;
 
             lock (IntegratedServer.objLock)
             {

@@ -79,7 +79,7 @@ namespace LanvoZa
         public override void ExecuteCommand(BinaryAppSession session, BinaryWithHeaderRequestInfo requestInfo)
         {
 
-            var data = requestInfo.Header.ToString().Split(Command.Separator);
+            var data = requestInfo.Header.Split(Command.Separator);
             if (data.Length == 5 || data.Length == 6)
             {
                 Message.AddMessage(new MesDetail { fs消息ID = data[0], fs消息类型 = data[1], fs隶属机构 = data[2], fs消息内容 = data[3], fiActiveTime = data.Length == 6 ? data[5].toDouble() : 0 });
@@ -127,7 +127,6 @@ namespace LanvoZa
                 if (IntegratedServer.ClientAndSession.ContainsKey(lcode))
                 {
                     var DistributeSession = session.AppServer.GetSessionByID(IntegratedServer.ClientAndSession[lcode]);
-                    var TtotalSession = session.AppServer.GetAllSessions();
                     if (result.Length > 0)
                     {
                         DistributeSession?.Send(this.CommandName);

@@ -37,7 +37,7 @@ namespace LanvoZa
         public override void ExecuteCommand(BinaryAppSession session, BinaryWithHeaderRequestInfo requestInfo)
         {
 
-            var datas = requestInfo.Header.ToString().Split(Command.Separator);
+            var datas = requestInfo.Header.Split(Command.Separator);
             if (datas[1] != "")
             {
                 Message.RemoveMessageNew(datas[0], datas[2]);

@@ -79,7 +79,7 @@ namespace LanvoZa
 
         public override void ExecuteCommand(BinaryAppSession session, BinaryWithHeaderRequestInfo requestInfo)
         {
-            string listCode = requestInfo.Header.ToString();
+            string listCode = requestInfo.Header;
             string cookie = requestInfo.Body.ToUTF8String();
             AClientInfo item = IntegratedServer.loginedItems.ToList().Find(A => A.ListCode == listCode);
             if (item != null)
@@ -100,7 +100,6 @@ namespace LanvoZa
                 if (IntegratedServer.ClientAndSession.ContainsKey(item.ListCode))
                 {
                     var DistributeSession = session.AppServer.GetSessionByID(IntegratedServer.ClientAndSession[item.ListCode]);
-                    var TtotalSession = session.AppServer.GetAllSessions();
                     if (result.Length > 0)
                     {
                         DistributeSession?.Send(CommandName);

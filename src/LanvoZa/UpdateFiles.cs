@@ -31,7 +31,7 @@ namespace LanvoZa
         public override void ExecuteCommand(BinaryAppSession session, BinaryWithHeaderRequestInfo requestInfo)
         {
             string strfileinfo = string.Empty;
-            string key = requestInfo.Header.ToString();
+            string key = requestInfo.Header;
             if (key.ToUpper() == "FILESX")
             {
                 string fileinfo = "";

@@ -75,7 +75,7 @@ namespace LanvoZa
             string result = Command.Success;
             try
             {
-                var datas = requestInfo.Header.ToString().Split(Command.Separator);
+                var datas = requestInfo.Header.Split(Command.Separator);
                 var fileName = string.Empty;
                 if (datas.Length == 5)
                 {

@@ -184,11 +184,6 @@ namespace SuperSocket.SocketBase
             return session;
         }
 
-        public IEnumerable<TAppSession> GetAllSessions()
-        {
-            return sessions.Values;
-        }
-
         private void OnAccepted(TcpClient client)
         {
             if (sessions.Count >= Config.MaxConnectionNumber)
