@@ -55,13 +55,13 @@ namespace LanvoZa
                     {
                         if (fileinfo != IntegratedServer.fsFilesInfo)
                         {
-                            File.WriteAllText(IntegratedServer.RootFilePath + "\\AHCFilesInfo_All.txt", fileinfo, Encoding.GetEncoding("UTF-8"));
+                            File.WriteAllText(IntegratedServer.RootFilePath + "\\" + IntegratedServer.fsInfoFileName, fileinfo, Encoding.GetEncoding("UTF-8"));
                             IntegratedServer.fsFilesInfo = fileinfo;
                         }
                     }
                 }
 
-                FileInfo fi = new FileInfo(IntegratedServer.RootFilePath + "\\AHCFilesInfo_All.txt");
+                FileInfo fi = new FileInfo(IntegratedServer.RootFilePath + "\\" + IntegratedServer.fsInfoFileName);
                 strfileinfo = "2|" + fi.LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss");
             }
 
